@@ -1,0 +1,57 @@
+// Test helper: starts the controller stand-in (stubs/SMCDevice) on a fresh temporary root and
+// stops it again. Its ports are fixed, so the tests run one at a time.
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public sealed class StandIn : IDisposable
+{
+	public static readonly string strRepoRoot = FindRepoRoot( );
+	public readonly string strRoot = NewTempFolder( );
+	private readonly Process oProcess;
+
+	public StandIn( ) : this( "" )
+	{
+	}
+
+	public StandIn( string strArgs )
+	{
+		oProcess = Process.Start( new ProcessStartInfo( "dotnet",
+			"\"" + Path.Combine( strRepoRoot, "stubs/SMCDevice/bin/Debug/net10.0/SMCDevice.dll" ) + "\" --root \"" + strRoot + "\" " + strArgs )
+			{ UseShellExecute = false, RedirectStandardOutput = true } );
+		string strLine = oProcess.StandardOutput.ReadLine( );
+		Assert.Contains( "ready", strLine );
+		new System.Threading.Thread( ( ) => oProcess.StandardOutput.ReadToEnd( ) ).Start( );
+	}
+
+	public string DevicePath( string strDevicePath )
+	{
+		return Path.Combine( strRoot, strDevicePath.TrimStart( '/' ) );
+	}
+
+	public static string NewTempFolder( )
+	{
+		string strPath = Path.Combine( Path.GetTempPath( ), "smc-test-" + Guid.NewGuid( ).ToString( "N" ) );
+		Directory.CreateDirectory( strPath );
+		return strPath;
+	}
+
+	public void Dispose( )
+	{
+		oProcess.Kill( );
+		oProcess.WaitForExit( );
+	}
+
+	private static string FindRepoRoot( )
+	{
+		string strDir = AppDomain.CurrentDomain.BaseDirectory;
+		while ( !File.Exists( Path.Combine( strDir, "SMC.slnx" ) ) )
+		{
+			strDir = Path.GetDirectoryName( strDir.TrimEnd( '/' ) );
+		}
+		return strDir;
+	}
+}
