@@ -32,7 +32,7 @@ public class TesterTests
 	[Fact]
 	public void SearchWithNoControllerReturnsOneWithItsText( )
 	{
-		ECBroadcast oECBroadcast = new ECBroadcast( new ECUtils( ) );
+		ECBroadcast oECBroadcast = new ECBroadcast( new ECUtils( ) );   // the loader's copy
 		int iCount;
 		string strList;
 

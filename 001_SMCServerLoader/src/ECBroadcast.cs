@@ -97,7 +97,7 @@ public class ECBroadcast
         try
         {
             iRetVal = 0;
-            oECUtils.GetLocalIPAddresses(ref sIpAddrs);
+            oECUtils.GetLocalIPAddresses(out sIpAddrs);
             string[] strLocalIPAddress = sIpAddrs.Split(new[] { ',' });
             oECUtils.LogWrite(0, "\n Number of local IP addresses found: " + strLocalIPAddress.Length + "\n");
 

@@ -1,6 +1,6 @@
 // The controller stand-in (a device is not rebuilt): plays one SMC on 127.0.0.1 over a folder.
 // It answers the multicast probe and data requests of stubs/Broadcast.cs and serves the EC
-// session of stubs/ECSession.cs.
+// session of stubs/ECSession.cs; FTP (Ftp.cs) unless --no-shell.
 // Usage: SMCDevice --root DIR [--name SMC-1] [--ec-port N] [--no-shell]
 using System;
 using System.IO;
@@ -48,6 +48,10 @@ namespace SMCDevice
             oSessionListener.Start();
             new Thread(() => RunBroadcastResponder()) { IsBackground = true }.Start();
             new Thread(() => Serve(oSessionListener, RunSession)) { IsBackground = true }.Start();
+            if (bShell)
+            {
+                Ftp.Start();
+            }
             Console.WriteLine(strName + " ready on " + strDeviceIP + ", EC port " + iECPort + ", root " + strRoot);
             Thread.Sleep(Timeout.Infinite);
         }
