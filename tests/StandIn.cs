@@ -3,6 +3,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
+using System.Text;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -30,6 +32,27 @@ public sealed class StandIn : IDisposable
 	public string DevicePath( string strDevicePath )
 	{
 		return Path.Combine( strRoot, strDevicePath.TrimStart( '/' ) );
+	}
+
+	// Runs one shell command on the stand-in over telnet, as root, and returns what it printed.
+	public string Shell( string strCommand )
+	{
+		using ( TcpClient oClient = new TcpClient( "127.0.0.1", 23 ) )
+		{
+			NetworkStream oStream = oClient.GetStream( );
+			string strReply = "";
+			foreach ( string strLine in new string[] { "root", "PASSWORD_PLACEHOLDER", strCommand, null } )
+			{
+				strReply = "";
+				while ( !strReply.EndsWith( ": " ) && !strReply.EndsWith( "SMC:~# " ) )
+				{
+					strReply += (char)oStream.ReadByte( );
+				}
+				byte[] abLine = Encoding.ASCII.GetBytes( strLine + "\r" );
+				oStream.Write( abLine, 0, abLine.Length );
+			}
+			return strReply;
+		}
 	}
 
 	public static string NewTempFolder( )

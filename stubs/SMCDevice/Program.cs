@@ -1,6 +1,6 @@
 // The controller stand-in (a device is not rebuilt): plays one SMC on 127.0.0.1 over a folder.
 // It answers the multicast probe and data requests of stubs/Broadcast.cs and serves the EC
-// session of stubs/ECSession.cs; FTP (Ftp.cs) unless --no-shell.
+// session of stubs/ECSession.cs; FTP (Ftp.cs) and telnet (Telnet.cs) unless --no-shell.
 // Usage: SMCDevice --root DIR [--name SMC-1] [--ec-port N] [--no-shell]
 using System;
 using System.IO;
@@ -51,6 +51,9 @@ namespace SMCDevice
             if (bShell)
             {
                 Ftp.Start();
+                TcpListener oTelnetListener = new TcpListener(IPAddress.Parse(strDeviceIP), 23);
+                oTelnetListener.Start();
+                new Thread(() => Serve(oTelnetListener, Telnet.RunSession)) { IsBackground = true }.Start();
             }
             Console.WriteLine(strName + " ready on " + strDeviceIP + ", EC port " + iECPort + ", root " + strRoot);
             Thread.Sleep(Timeout.Infinite);

@@ -23,6 +23,8 @@ namespace SMCServerLoader
         private ECUtils oECUtils = new ECUtils();
         private ECBroadcast oECBroadcast;
         private LoaderFTP oLoaderFTP;
+        private RenbetixTelnet oTelnet;
+        private const int iTelnetPort = 23;
         private ConfigFiles oConfigFiles;
 
         public string TargetIPAddress
@@ -34,9 +36,12 @@ namespace SMCServerLoader
         {
             Text = "SMC Server Loader";
             Width = 760;
-            Height = 640;
+            Height = 700;
             oLoaderFTP = new LoaderFTP(this, oECUtils);
             oConfigFiles = new ConfigFiles(oECUtils);
+            oTelnet = new RenbetixTelnet(oECUtils);
+            oTelnet.OnDisplayMsg += DisplayMsg;
+            oTelnet.OnProgressBar += progressBar1.PerformStep;
 
             oFields.ColumnCount = 2;
             oFields.Dock = DockStyle.Top;
@@ -62,6 +67,18 @@ namespace SMCServerLoader
             AddButton("Send folder", () => "" + oLoaderFTP.MoveDir(txtLocalPath.Text, TargetLocation(), false, chkOverwrite.Checked));
             AddButton("Get folder", () => "" + oLoaderFTP.MoveDir(txtLocalPath.Text, TargetLocation(), true, chkOverwrite.Checked));
             AddButton("Merge config", MergeConfig);
+            AddButton("Stop server", () => "" + oTelnet.TelnetStopOldServer(TargetIPAddress, iTelnetPort, false));
+            AddButton("Reboot", () => "" + oTelnet.TelnetRestartServer(TargetIPAddress, iTelnetPort));
+            AddButton("Remount RW", () => "" + oTelnet.TelnetRemountPartionRW(TargetIPAddress, iTelnetPort));
+            AddButton("Platform", () => "" + oTelnet.GetLinuxPlatformType(TargetIPAddress, iTelnetPort));
+            AddButton("Remove files", () => "" + oTelnet.TelnetRemoveFiles(TargetIPAddress, iTelnetPort, txtRemotePath.Text, txtRemotePath2.Text));
+            AddButton("Copy files", () => "" + oTelnet.TelnetCopyFiles(TargetIPAddress, iTelnetPort, txtRemotePath.Text, txtRemotePath2.Text));
+            AddButton("Sync", () => "" + oTelnet.TelnetSyncFileSystem(TargetIPAddress, iTelnetPort));
+            AddButton("Check link", () => "" + oTelnet.TelnetCheckSymbolicLink(TargetIPAddress, iTelnetPort, txtRemotePath.Text));
+            AddButton("Create link", () => "" + oTelnet.TelnetCreateSymbolicLink(TargetIPAddress, iTelnetPort, txtRemotePath.Text, txtRemotePath2.Text));
+            AddButton("Remove link", () => "" + oTelnet.TelnetRemoveSymbolicLink(TargetIPAddress, iTelnetPort, txtRemotePath.Text));
+            AddButton("QSPI mounted", () => "" + oTelnet.TelnetIsQSPIMounted(TargetIPAddress, iTelnetPort));
+            AddButton("Erase QSPI", () => "" + oTelnet.TelnetEraseQSPI(TargetIPAddress, iTelnetPort));
 
             progressBar1.Dock = DockStyle.Top;
             progressBar1.Step = 1;
@@ -110,6 +127,7 @@ namespace SMCServerLoader
                 try
                 {
                     oLoaderFTP.Authenticate(txtUser.Text, txtPassword.Text);
+                    oTelnet.Authenticate(txtUser.Text, txtPassword.Text);
                     DisplayMsg(strJob + ": " + oJob());
                 }
                 catch (Exception ex)

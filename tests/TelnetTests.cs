@@ -1,0 +1,121 @@
+using System.IO;
+using SMCServerLoader;
+using Xunit;
+
+public class TelnetTests
+{
+	private static Form1 NewRootForm( )
+	{
+		Form1 oForm = LoaderTests.NewForm( );
+		oForm.txtUser.Text = "root";
+		oForm.txtPassword.Text = "PASSWORD_PLACEHOLDER";
+		return oForm;
+	}
+
+	[Fact]
+	public void J6_J7_StopServerThenRebootStartsBothAgain( )
+	{
+		using ( StandIn oStandIn = new StandIn( ) )
+		using ( Form1 oForm = NewRootForm( ) )
+		{
+			Assert.Contains( "Stop server: True", LoaderTests.Click( oForm, "Stop server" ) );
+			string strPs = oStandIn.Shell( "ps" );
+			Assert.DoesNotContain( "SMCServer.elf", strPs );
+			Assert.DoesNotContain( "LxServer.elf", strPs );
+
+			Assert.Contains( "Reboot: True", LoaderTests.Click( oForm, "Reboot" ) );
+			strPs = oStandIn.Shell( "ps" );
+			Assert.Contains( "/mnt/SMC/SMCServer.elf", strPs );
+			Assert.Contains( "/mnt/SMC/LxServer.elf", strPs );
+		}
+	}
+
+	[Fact]
+	public void J8_J9_RemountMakesMediaWritableAndPlatformIsPetaLinux2018( )
+	{
+		using ( StandIn oStandIn = new StandIn( ) )
+		using ( Form1 oForm = NewRootForm( ) )
+		{
+			Assert.Contains( "Remount RW: True", LoaderTests.Click( oForm, "Remount RW" ) );
+			Assert.Contains( "/dev/mmcblk0p1 on /media type vfat (rw,relatime)", oStandIn.Shell( "mount" ) );
+			Assert.Contains( "Platform: PetaLinux2018", LoaderTests.Click( oForm, "Platform" ) );
+		}
+	}
+
+	[Fact]
+	public void J10_SentFileIsRemovedAndFilesAreCopied( )
+	{
+		using ( StandIn oStandIn = new StandIn( ) )
+		using ( Form1 oForm = NewRootForm( ) )
+		{
+			string strLocal = Path.Combine( StandIn.NewTempFolder( ), "old.cfg" );
+			File.WriteAllText( strLocal, "old" );
+			oForm.txtLocalPath.Text = strLocal;
+			oForm.txtRemotePath.Text = "old.cfg";
+			oForm.txtLocation.Text = "7";
+			Assert.Contains( "Send file: 0", LoaderTests.Click( oForm, "Send file" ) );
+
+			oForm.txtRemotePath.Text = "/mnt/SMC";
+			oForm.txtRemotePath2.Text = "*.cfg";
+			Assert.Contains( "Remove files: True", LoaderTests.Click( oForm, "Remove files" ) );
+			Assert.False( File.Exists( oStandIn.DevicePath( "/mnt/SMC/old.cfg" ) ) );
+
+			File.WriteAllText( oStandIn.DevicePath( "/mnt/SMC/Config/A.xml" ), "a" );
+			File.WriteAllText( oStandIn.DevicePath( "/mnt/SMC/Config/B.xml" ), "b" );
+			oForm.txtRemotePath.Text = "/mnt/SMC/Config";
+			oForm.txtRemotePath2.Text = "/var/volatile/tmp";
+			Assert.Contains( "Copy files: True", LoaderTests.Click( oForm, "Copy files" ) );
+			Assert.Equal( "b", File.ReadAllText( oStandIn.DevicePath( "/var/volatile/tmp/B.xml" ) ) );
+			Assert.True( File.Exists( oStandIn.DevicePath( "/var/volatile/tmp/A.xml" ) ) );
+			Assert.Contains( "Sync: True", LoaderTests.Click( oForm, "Sync" ) );
+		}
+	}
+
+	[Fact]
+	public void J11_LicenceLinkIsCreatedCheckedAndRemoved( )
+	{
+		using ( StandIn oStandIn = new StandIn( ) )
+		using ( Form1 oForm = NewRootForm( ) )
+		{
+			File.WriteAllText( oStandIn.DevicePath( "/QSPIflash/SMC.lic" ), "licence" );
+			oForm.txtRemotePath.Text = "/mnt/SMC/SMC.lic";
+			oForm.txtRemotePath2.Text = "/QSPIflash/SMC.lic";
+
+			Assert.Contains( "Create link: True", LoaderTests.Click( oForm, "Create link" ) );
+			Assert.Contains( "Check link: True", LoaderTests.Click( oForm, "Check link" ) );
+			Assert.Contains( "Remove link: True", LoaderTests.Click( oForm, "Remove link" ) );
+			Assert.Contains( "Check link: False", LoaderTests.Click( oForm, "Check link" ) );
+
+			oForm.txtRemotePath2.Text = "/QSPIflash/Missing.lic";
+			Assert.Contains( "Create link: False", LoaderTests.Click( oForm, "Create link" ) );
+			Assert.Contains( "Check link: False", LoaderTests.Click( oForm, "Check link" ) );
+		}
+	}
+
+	[Fact]
+	public void J12_QSPIIsMountedAndEraseEmptiesIt( )
+	{
+		using ( StandIn oStandIn = new StandIn( ) )
+		using ( Form1 oForm = NewRootForm( ) )
+		{
+			File.WriteAllText( oStandIn.DevicePath( "/QSPIflash/SMC.lic" ), "licence" );
+
+			Assert.Contains( "QSPI mounted: True", LoaderTests.Click( oForm, "QSPI mounted" ) );
+			Assert.Contains( "Erase QSPI: True", LoaderTests.Click( oForm, "Erase QSPI" ) );
+			Assert.Empty( Directory.GetFileSystemEntries( oStandIn.DevicePath( "/QSPIflash" ) ) );
+		}
+	}
+
+	[Fact]
+	public void WrongPasswordMakesTheJobReportFailure( )
+	{
+		using ( StandIn oStandIn = new StandIn( ) )
+		using ( Form1 oForm = NewRootForm( ) )
+		{
+			oForm.txtPassword.Text = "wrong";
+
+			Assert.Contains( "Stop server: ERROR TelnetStopOldServer() exception", LoaderTests.Click( oForm, "Stop server" ) );
+			Assert.Contains( "/mnt/SMC/SMCServer.elf", oStandIn.Shell( "ps" ) );
+		}
+	}
+}
