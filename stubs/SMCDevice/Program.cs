@@ -18,7 +18,6 @@ namespace SMCDevice
         public static string strRoot;
         public static string strName = "SMC-1";
         public static int iECPort = 8001;
-        public static int iJobStatus = 0;
 
         public static void Main(string[] args)
         {
@@ -96,7 +95,7 @@ namespace SMCDevice
                         + "<Port>" + iECPort + "</Port><StateCode>0</StateCode>"
                         + "<FreePermStorage>" + Math.Min(lFreeMB, int.MaxValue) + "</FreePermStorage></SysInfo>";
                 case 7:
-                    return "<StatInfo><StateCode>0</StateCode><JobStatus>" + iJobStatus + "</JobStatus></StatInfo>";
+                    return "<StatInfo><StateCode>0</StateCode><JobStatus>0</JobStatus></StatInfo>";
                 default:
                     return null;
             }

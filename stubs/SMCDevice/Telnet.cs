@@ -122,9 +122,12 @@ namespace SMCDevice
                     return 1;
                 case "ps":
                     sbOutput.Append("  PID USER       VSZ STAT COMMAND\n    1 root      1640 S    init\n");
-                    foreach (string strProcess in astrProcesses.Where(strName => setRunning.Contains(strName)))
+                    for (int i = 0; i < astrProcesses.Length; i++)
                     {
-                        sbOutput.Append("  " + (312 + Array.IndexOf(astrProcesses, strProcess)) + " root     40960 S    /mnt/SMC/" + strProcess + "\n");
+                        if (setRunning.Contains(astrProcesses[i]))
+                        {
+                            sbOutput.Append("  " + (312 + i) + " root     40960 S    /mnt/SMC/" + astrProcesses[i] + "\n");
+                        }
                     }
                     return 0;
                 case "reboot":
@@ -181,7 +184,7 @@ namespace SMCDevice
                     return 0;
                 case "test":
                     string strPath = Program.HostPath(strLast);
-                    bool bTrue = astrWords[1] == "-L" ? null != new FileInfo(strPath).LinkTarget
+                    bool bTrue = astrWords[1] == "-L" ? IsLink(strPath)
                         : astrWords[1] == "-f" ? File.Exists(strPath) : Directory.Exists(strPath);
                     return bTrue ? 0 : 1;
                 case "echo":
@@ -218,7 +221,12 @@ namespace SMCDevice
 
         private static bool Exists(string strHostPath)
         {
-            return File.Exists(strHostPath) || Directory.Exists(strHostPath) || null != new FileInfo(strHostPath).LinkTarget;
+            return File.Exists(strHostPath) || Directory.Exists(strHostPath) || IsLink(strHostPath);
+        }
+
+        private static bool IsLink(string strHostPath)
+        {
+            return null != new FileInfo(strHostPath).LinkTarget;
         }
 
         // Runs oAction on each file that DIR/SPEC (wildcards in SPEC) names.
@@ -242,7 +250,7 @@ namespace SMCDevice
         private static void FindLinks(string strDevicePath, StringBuilder sbOutput)
         {
             string strHostPath = Program.HostPath(strDevicePath);
-            if (null != new FileInfo(strHostPath).LinkTarget)
+            if (IsLink(strHostPath))
             {
                 sbOutput.Append(strDevicePath + "\n");
             }
