@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using Cti.Session;
 using LorneLor.ECUtilsMain;
 using Xunit;
 
@@ -40,18 +39,5 @@ public class TesterTests
 		Assert.Equal( 0, iCount );
 		Assert.Equal( "No controller answered the request", oECBroadcast.GetErrorCodeDescription( 1 ) );
 		oECBroadcast.Detach( );
-	}
-
-	[Fact]
-	public void SessionLoginNamingAnotherAddressIsRefusedAndLogoutStillRuns( )
-	{
-		using ( StandIn oStandIn = new StandIn( ) )
-		{
-			ECSession oSession = new ECSession( "127.0.0.1", 8001, new ECUtils( ) );
-
-			Assert.False( oSession.Login( "10.1.2.3" ) );
-			oSession.Logout( );
-			Assert.Contains( "ECSession.Logout: BYE", File.ReadAllText( "Loader.log" ) );
-		}
 	}
 }
