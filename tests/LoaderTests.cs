@@ -47,6 +47,19 @@ public class LoaderTests
 			Assert.Equal( "127.0.0.1", oForm.TargetIPAddress );
 			oForm.Close( );
 		}
+
+		// The controller answers only the second of three interfaces.
+		using ( new Interfaces( ) )
+		using ( new StandIn( "--ip 10.99.0.2 --no-shell" ) )
+		using ( Form1 oForm = NewForm( ) )
+		{
+			string strShown = Click( oForm, "Search" );
+
+			Assert.Contains( "Search: 1 controller(s) found", strShown );
+			Assert.Contains( "SMC-1  IP 10.99.0.2", strShown );
+			Assert.Equal( "10.99.0.2", oForm.TargetIPAddress );
+			oForm.Close( );
+		}
 	}
 
 	[Fact]
@@ -63,6 +76,9 @@ public class LoaderTests
 
 			Assert.Contains( "Send file: 0", Click( oForm, "Send file" ) );
 			Assert.Equal( abFirmware, File.ReadAllBytes( oStandIn.DevicePath( "/mnt/SMC/firmware.bin" ) ) );
+			Assert.Contains( "Send file: 26", Click( oForm, "Send file" ) );
+			oForm.chkOverwrite.Checked = true;
+			Assert.Contains( "Send file: 0", Click( oForm, "Send file" ) );
 			oForm.txtLocalPath.Text = strLocal + ".back";
 			Assert.Contains( "Get file: 0", Click( oForm, "Get file" ) );
 			Assert.Equal( abFirmware, File.ReadAllBytes( strLocal + ".back" ) );
@@ -73,6 +89,8 @@ public class LoaderTests
 
 			oForm.txtLocation.Text = "99";
 			Assert.Contains( "Send file: 12", Click( oForm, "Send file" ) );
+			oForm.txtTargetIP.Text = "";
+			Assert.Contains( "Send file: 2", Click( oForm, "Send file" ) );
 		}
 	}
 
@@ -96,9 +114,15 @@ public class LoaderTests
 			Assert.Equal( 3, oForm.progressBar1.Maximum );
 			Assert.Equal( oForm.progressBar1.Maximum, oForm.progressBar1.Value );
 			Assert.Contains( "Send folder: 26", Click( oForm, "Send folder" ) );
+			File.WriteAllText( Path.Combine( strLocal, "D.xml" ), "D.xml" );
+			oForm.chkOverwrite.Checked = true;
+			Assert.Contains( "Send folder: 0", Click( oForm, "Send folder" ) );
+			Assert.Equal( "D.xml", File.ReadAllText( oStandIn.DevicePath( "/mnt/SMC/Config/D.xml" ) ) );
 
 			oForm.txtLocation.Text = "9";
 			Assert.Contains( "Get folder: 11", Click( oForm, "Get folder" ) );
+			oForm.txtLocation.Text = "11";
+			Assert.Contains( "Send folder: 12", Click( oForm, "Send folder" ) );
 		}
 	}
 

@@ -78,3 +78,30 @@ public sealed class StandIn : IDisposable
 		return strDir;
 	}
 }
+
+// Two more interfaces in the private network (veth pairs): a1 (10.99.0.2), where a stand-in started
+// with "--ip 10.99.0.2" plays, and b0 (10.98.0.1), the last one, which reaches no controller.
+// Loopback, the first, then reaches none either.
+public sealed class Interfaces : IDisposable
+{
+	public Interfaces( )
+	{
+		Ip( "link add a0 type veth peer name a1", "link add b0 type veth peer name b1", "addr add 10.99.0.2/24 dev a1",
+			"addr add 10.98.0.1/24 dev b0", "link set a0 up", "link set a1 up", "link set b0 up", "link set b1 up" );
+	}
+
+	public void Dispose( )
+	{
+		Ip( "link del a0", "link del b0" );
+	}
+
+	private static void Ip( params string[] astrArgs )
+	{
+		foreach ( string strArgs in astrArgs )
+		{
+			Process oIp = Process.Start( new ProcessStartInfo( "ip", strArgs ) { UseShellExecute = false } );
+			oIp.WaitForExit( );
+			Assert.Equal( 0, oIp.ExitCode );
+		}
+	}
+}

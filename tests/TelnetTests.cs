@@ -1,4 +1,9 @@
+using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using SMCServerLoader;
 using Xunit;
 
@@ -27,7 +32,52 @@ public class TelnetTests
 			strPs = oStandIn.Shell( "ps" );
 			Assert.Contains( "/mnt/SMC/SMCServer.elf", strPs );
 			Assert.Contains( "/mnt/SMC/LxServer.elf", strPs );
+
+			// A device with a banner and a prompt of its own, then one that sends nothing after
+			// the password.
+			oForm.txtTargetIP.Text = "127.0.0.2";
+			TcpListener oDevice = OtherDevice( "\r\nWelcome to the box\r\nroot@box:~# " );
+			Assert.Contains( "Stop server: True", LoaderTests.Click( oForm, "Stop server" ) );
+			oDevice.Stop( );
+			oDevice = OtherDevice( null );
+			Assert.Contains( "Stop server: ERROR TelnetStopOldServer() exception:  TelnetStopOldServer(): Could not login", LoaderTests.Click( oForm, "Stop server" ) );
+			oDevice.Stop( );
 		}
+	}
+
+	// Plays another device's telnet on 127.0.0.2:23 for one session: any login, then strAfterLogin
+	// and an echo of each line with the prompt "root@box:~# "; null keeps silent after the password.
+	private static TcpListener OtherDevice( string strAfterLogin )
+	{
+		TcpListener oListener = new TcpListener( IPAddress.Parse( "127.0.0.2" ), 23 );
+		oListener.Start( );
+		new Thread( ( ) =>
+		{
+			using ( TcpClient oClient = oListener.AcceptTcpClient( ) )
+			{
+				NetworkStream oStream = oClient.GetStream( );
+				Action<string> Write = strText => oStream.Write( Encoding.ASCII.GetBytes( strText ), 0, strText.Length );
+				string strLine = "";
+				int iLines = 0, iByte;
+				Write( "login: " );
+				while ( -1 != ( iByte = oStream.ReadByte( ) ) )
+				{
+					if ( '\r' != iByte )
+					{
+						strLine += (char)iByte;
+						continue;
+					}
+					iLines++;
+					string strReply = ( 1 == iLines ) ? "Password: " : ( 2 == iLines || null == strAfterLogin ) ? strAfterLogin : strLine.Trim( '\0', '\n' ) + "\r\nroot@box:~# ";
+					strLine = "";
+					if ( null != strReply )
+					{
+						Write( strReply );
+					}
+				}
+			}
+		} ) { IsBackground = true }.Start( );
+		return oListener;
 	}
 
 	[Fact]

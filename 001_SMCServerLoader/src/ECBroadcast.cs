@@ -3,6 +3,7 @@ using System.Collections;
 using LorneLor.ECUtilsMain;
 using LorneLor.BroadcastMain;
 using System.Threading;
+using System.Xml;
 
 
 /// <summary>
@@ -21,6 +22,10 @@ public class ECBroadcast
     ECUtils oECUtils;
     int piClientId = -1;
     private ArrayList ClientIDs = new ArrayList();
+    /// <summary>
+    /// The client id that reached each controller of the last search, by controller name.
+    /// </summary>
+    private Hashtable ServerClientIDs = new Hashtable();
 
     /// <summary>
     /// This comes from Broadcast.Instance, so every ECBroadcast shares the same underlying object.
@@ -120,8 +125,9 @@ public class ECBroadcast
                     }
                 }
             }
-            // piClientId is reset to the first attached client, and later reads use only that one.
-            // If nothing was attached, the indexer throws and the catch logs it.
+            // piClientId is reset to the first attached client, which the reads use for a controller
+            // that the last search did not list. If nothing was attached, the indexer throws and the
+            // catch logs it.
             piClientId = (int)ClientIDs[0];
         }
         catch (Exception e)
@@ -147,19 +153,39 @@ public class ECBroadcast
         // Poll the network for query results continuously for iPolCnt no. of seconds
         for (var i = 0; i < iPollCnt; i++)
         {
-            // Each getServerList call overwrites the count and list, so only the last client's
-            // answer from the last pass is returned. For example, with 2 clients and 3 polls, the
-            // result is client 2's third reply.
+            // Each client lists the controllers that have answered it, so every pass joins the
+            // lists of all clients. A controller listed by several clients counts once, under the
+            // first client that lists it; the reads below go through that client.
+            Hashtable oServerClientIDs = new Hashtable();
+            strServerList = "";
             for (int i2 = 0; i2 < ClientIDs.Count; i2++)
             {
                 if (-1 != (int)ClientIDs[i2])
                 {
-                    iRetVal = cA.getServerList((int)ClientIDs[i2], ref iServerCount, ref strServerList);
+                    int iClientCount = 0;
+                    string strClientList = "";
+                    iRetVal = cA.getServerList((int)ClientIDs[i2], ref iClientCount, ref strClientList);
+                    if (iClientCount > 0)
+                    {
+                        XmlDocument oClientList = new XmlDocument();
+                        oClientList.LoadXml(strClientList);
+                        foreach (XmlElement oDevice in oClientList.GetElementsByTagName("Device"))
+                        {
+                            if (!oServerClientIDs.Contains(oDevice.GetAttribute("name")))
+                            {
+                                oServerClientIDs[oDevice.GetAttribute("name")] = ClientIDs[i2];
+                                strServerList += oDevice.OuterXml;
+                            }
+                        }
+                    }
+                    iServerCount = oServerClientIDs.Count;
                     cA.DbgWrite(0, "Server count: " + iServerCount.ToString("0 "));
                 }
             }
+            ServerClientIDs = oServerClientIDs;
             System.Threading.Thread.Sleep(1000);
         }
+        strServerList = "<EMD_BROADCAST>" + strServerList + "</EMD_BROADCAST>";
         oECUtils.LogWrite(0, " - Poll found " + iServerCount.ToString() + " target(s)");
 
         // Finding zero targets returns 1 even when the broadcast call itself returned 0.
@@ -181,7 +207,7 @@ public class ECBroadcast
         iCurrStateCode = 0x80;
         iRetVal = 1;
         int iBroadcastDataType = (int)BroadcastDataTypes.SystemInfo;
-        iRetVal = cA.getBroadcastData(piClientId, strECName, iBroadcastDataType, ref strSysInfo);
+        iRetVal = cA.getBroadcastData(ServerClientIDs.Contains(strECName) ? (int)ServerClientIDs[strECName] : piClientId, strECName, iBroadcastDataType, ref strSysInfo);
 
         if (iRetVal == 0)
         {
@@ -216,7 +242,7 @@ public class ECBroadcast
 
         strStatInfo = "";
         int iBroadcastDataType = (int)BroadcastDataTypes.StatusInfo;
-        iRetVal = cA.getBroadcastData(piClientId, strECName, iBroadcastDataType, ref strStatInfo);
+        iRetVal = cA.getBroadcastData(ServerClientIDs.Contains(strECName) ? (int)ServerClientIDs[strECName] : piClientId, strECName, iBroadcastDataType, ref strStatInfo);
 
         if (iRetVal == 0)
         {

@@ -1,7 +1,7 @@
-// The controller stand-in (a device is not rebuilt): plays one SMC on 127.0.0.1 over a folder.
+// The controller stand-in (a device is not rebuilt): plays one SMC on 127.0.0.1 (or --ip) over a folder.
 // It answers the multicast probe and data requests of stubs/Broadcast.cs and serves the EC
 // session of stubs/ECSession.cs; FTP (Ftp.cs) and telnet (Telnet.cs) unless --no-shell.
-// Usage: SMCDevice --root DIR [--name SMC-1] [--ec-port N] [--no-shell]
+// Usage: SMCDevice --root DIR [--name SMC-1] [--ec-port N] [--ip 127.0.0.1] [--no-shell]
 using System;
 using System.IO;
 using System.Net;
@@ -13,7 +13,7 @@ namespace SMCDevice
 {
     public class Program
     {
-        public const string strDeviceIP = "127.0.0.1";
+        public static string strDeviceIP = "127.0.0.1";
 
         public static string strRoot;
         public static string strName = "SMC-1";
@@ -29,13 +29,14 @@ namespace SMCDevice
                     case "--root": strRoot = Path.GetFullPath(args[++i]); break;
                     case "--name": strName = args[++i]; break;
                     case "--ec-port": iECPort = Convert.ToInt32(args[++i]); break;
+                    case "--ip": strDeviceIP = args[++i]; break;
                     case "--no-shell": bShell = false; break;
                     default: throw new ArgumentException("unknown argument " + args[i]);
                 }
             }
             if (null == strRoot)
             {
-                Console.Error.WriteLine("Usage: SMCDevice --root DIR [--name SMC-1] [--ec-port N] [--no-shell]");
+                Console.Error.WriteLine("Usage: SMCDevice --root DIR [--name SMC-1] [--ec-port N] [--ip 127.0.0.1] [--no-shell]");
                 Environment.Exit(2);
             }
             foreach (string strDir in new string[] { "mnt/SMC/Config", "mnt/SMC/Log", "mnt/SMC/Data", "mnt/SMC/Jobs", "mnt/SMC/Fonts", "media", "QSPIflash", "var/volatile/tmp" })

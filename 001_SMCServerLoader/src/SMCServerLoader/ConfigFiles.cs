@@ -372,9 +372,8 @@ namespace SMCServerLoader
                             oECUtils.LogWrite(0, strStatus);
                             strLocalFixedData = "";
                             iWorst = false;
-                            // A merge failure stops the whole loop, so the remaining backup files
-                            // are not processed.
-                            break;
+                            // A merge failure skips only this backup file; the rest are still merged.
+                            continue;
                         }
                         // save the latest file in \Backup...\SMC\ConfigMerge
                         sw = new StreamWriter(strLocalBackupDir + "\\SMC\\ConfigMerge\\" + Path.GetFileName(strLocalBackupFiles[i]), false, Encoding.UTF8);

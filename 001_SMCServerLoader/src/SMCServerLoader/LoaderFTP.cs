@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Windows.Forms;
 using LorneLor.FTP;
 
@@ -148,21 +149,21 @@ namespace SMCServerLoader
 		public uint CreateTargetDirectory(int targetLocation)
 		{
 		
-			// FirmwarePath is re-chosen on every call because the partition layout is probed live;
-			// GetRemoteLocation(8) reads it, so this must run before the target path is resolved.
-			if(isMultiPartition())
-			{
-					FirmwarePath = FirmwarePath_New;
-			}
-			else
-			{
-				FirmwarePath = FirmwarePath_Old;
-			}
-
 			LorneLor.FTP.FtpConnection oFTP;
 			
 			try
 			{
+				// FirmwarePath is re-chosen on every call because the partition layout is probed live;
+				// GetRemoteLocation(8) reads it, so this must run before the target path is resolved.
+				if(isMultiPartition())
+				{
+						FirmwarePath = FirmwarePath_New;
+				}
+				else
+				{
+					FirmwarePath = FirmwarePath_Old;
+				}
+
 				oFTP = new LorneLor.FTP.FtpConnection(oForm1.TargetIPAddress, Username, Password);
 				string strRemote = GetRemoteLocation(targetLocation);
 
@@ -195,19 +196,19 @@ namespace SMCServerLoader
 
 		public uint MoveFile(string pstrLocal, string pstrRemote, int targetLocation, bool pbDownload, bool pbOverwrite)
 		{
-			if(isMultiPartition())
-			{
-					FirmwarePath = FirmwarePath_New;
-			}
-			else		
-			{
-				FirmwarePath = FirmwarePath_Old;
-			}
-
 			LorneLor.FTP.FtpConnection oFTP;
 			
 			try
 			{
+				if(isMultiPartition())
+				{
+						FirmwarePath = FirmwarePath_New;
+				}
+				else		
+				{
+					FirmwarePath = FirmwarePath_Old;
+				}
+
 				oFTP = new LorneLor.FTP.FtpConnection(oForm1.TargetIPAddress, Username, Password);
 
 				string strRemote = GetRemoteLocation(targetLocation);
@@ -227,6 +228,12 @@ namespace SMCServerLoader
 					}
 					else
 					{
+						if(!pbOverwrite && oFTP.GetList(strRemote) && Array.Exists(oFTP.GetDirectoryListing(), o => o.FileTitle == pstrRemote))
+						{
+							oFTP = null;
+							oForm1.DisplayMsg("\nERROR: FTP Overwrite for existing target files not selected.");
+							return 26;
+						}
 						oFTP.upload(strRemote + "/" + pstrRemote, pstrLocal);
 					}
 				}
@@ -265,17 +272,17 @@ namespace SMCServerLoader
 			LorneLor.FTP.FtpConnection oFTP;
 			bool bDownload = true;
 
-			if(isMultiPartition())
-			{
-					FirmwarePath = FirmwarePath_New;
-			}
-			else
-			{
-				FirmwarePath = FirmwarePath_Old;
-			}
-
 			try
 			{
+				if(isMultiPartition())
+				{
+						FirmwarePath = FirmwarePath_New;
+				}
+				else
+				{
+					FirmwarePath = FirmwarePath_Old;
+				}
+
 				oFTP = new LorneLor.FTP.FtpConnection(oForm1.TargetIPAddress, Username, Password);
 				string strRemote = GetRemoteLocation(targetLocation);
 				if(strRemote.Length == 0)
@@ -288,6 +295,12 @@ namespace SMCServerLoader
 				if(oFTP.GetList(strRemote))
 				{
 					LorneLor.FTP.FileItem[] oFolderContents = oFTP.GetDirectoryListing();
+					LorneLor.FTP.FileItem[] oRemoteContents = oFolderContents;
+					if(!pbDownload)
+					{
+						// on upload, the files to send are the local ones
+						oFolderContents = Array.ConvertAll(System.IO.Directory.GetFiles(pstrLocalPath), strFile => new LorneLor.FTP.FileItem { FileTitle = System.IO.Path.GetFileName(strFile) });
+					}
 
 					if(oFolderContents != null && oFolderContents.Length > 0)
 					{
@@ -301,10 +314,9 @@ namespace SMCServerLoader
 							{
 								if(!pbDownload)
 								{
-									// The overwrite check only runs once a file is found in the
-									// remote listing, so an upload into a folder that is empty or
-									// cannot be listed never reaches it and returns 0.
-									if(!pbOverwrite)
+									// A local file that the remote folder already holds is sent
+									// only with overwrite.
+									if(!pbOverwrite && Array.Exists(oRemoteContents, o => o.FileTitle == oFileItem.FileTitle))
 									{
 										// pbOverwrite can be set by the user is SMC GUI dialog!!
 											oFTP = null;
@@ -339,9 +351,6 @@ namespace SMCServerLoader
 								{
 									try
 									{
-										// On upload the file names still come from the remote
-										// listing, so only local files that already exist remotely
-										// by name are sent; new local files are skipped.
 										oFTP.upload(strRemote + "/" + oFileItem.FileTitle, pstrLocalPath + "\\" + LocalFileName(oFileItem.FileTitle));
 										oECUtils.LogWrite(0, "SUCCESS UpLoading file: " + strRemote + "/" + oFileItem.FileTitle);
 									}
@@ -372,6 +381,9 @@ namespace SMCServerLoader
 
                         return 11;
 					}
+					oFTP = null;
+					oForm1.DisplayMsg("\nERROR: FTP failed to list " + strRemote + " to upload into.");
+					return 12;
 				}
 			}
 			catch (System.Exception ex)  // catches UriFormatException among others
@@ -411,10 +423,11 @@ namespace SMCServerLoader
 		/// </summary>
 		public bool isMultiPartition()
 		{
-			string strUsername = "root";
-			string strPassword =  "PASSWORD_PLACEHOLDER"; 
-			// This probe logs in with its own fixed credentials, not the ones set through
-			// Authenticate.
+			// This probe logs in with its own account from the loader's settings
+			// (SMCServerLoader.exe.config), not with the one set through Authenticate.
+			KeyValueConfigurationCollection oSettings = ConfigurationManager.OpenExeConfiguration(typeof(LoaderFTP).Assembly.Location).AppSettings.Settings;
+			string strUsername = oSettings["PartitionProbeUser"].Value;
+			string strPassword = oSettings["PartitionProbePassword"].Value;
 			LorneLor.FTP.FtpConnection oFTP = new LorneLor.FTP.FtpConnection(oForm1.TargetIPAddress, strUsername, strPassword);
 			if(!oFTP.GetList("/"))
 			{
@@ -454,9 +467,8 @@ namespace SMCServerLoader
 			catch (System.Exception ex)  // catches UriFormatException among others
 			{
 				oFTP = null;
-				// Failures after the root listing are rethrown, and the callers call this outside
-				// their try blocks, so such an exception leaves MoveFile, MoveDir and
-				// CreateTargetDirectory instead of becoming code 2.
+				// Failures after the root listing are rethrown; MoveFile, MoveDir and
+				// CreateTargetDirectory call this inside their try blocks and return code 2.
 				throw new System.Exception("isMultiPartition() exception:  " + ex.Message);
 			}
 		}

@@ -21,6 +21,7 @@ namespace SMCServerLoader
         private bool               bConnectedState = false;
         private Boolean            bTelnetEcho = true;
         private string             strTelRcv = "";
+        private readonly object    oTelRcvLock = new object();
         public  string             strBootFlag = "0x0E";
 
         public string Username {
@@ -83,7 +84,7 @@ namespace SMCServerLoader
         /// <summary>
         /// Logs in and works out the shell prompt to expect in later replies. The prompt is taken
         /// from the first marker found after the password is sent: "etalinux", then "SMC", then
-        /// whatever text arrived. If nothing arrived, prompt stays empty.
+        /// the last line of the text that arrived. If nothing arrived, the login fails.
         /// </summary>
         private bool login(TelnetWrapper t, out string prompt)
         {
@@ -124,16 +125,18 @@ namespace SMCServerLoader
                             prompt = "SMC:~#";
                             break;
                         }
-                        else if(strTelRcv != "")
+                        else if(strTelRcv.Trim() != "")
                         {
-                            prompt = strTelRcv;
+                            // The prompt is the last line received; a banner before it is left out.
+                            prompt = strTelRcv.Trim();
+                            prompt = prompt.Substring(prompt.LastIndexOf('\n') + 1);
                             break;
                         }
                         else
                         {
-                            // Leaving with an empty prompt still counts as a successful login when
-                            // the password prompt was seen. An empty prompt then matches any reply
-                            // in WaitforEcho.
+                            // Nothing arrived after the password, so there is no prompt to wait
+                            // for: the login fails.
+                            bStatus = false;
                             break;
                         }
                     }
@@ -392,8 +395,11 @@ namespace SMCServerLoader
             // The buffer is handed back and emptied in the same step. Callers therefore see only
             // what arrived since the last wait, and the next command's reply starts from an empty
             // buffer.
-            response = strTelRcv;
-            strTelRcv = "";
+            lock (oTelRcvLock)
+            {
+                response = strTelRcv;
+                strTelRcv = "";
+            }
             // The progress bar advances once per wait, whether or not the expected text arrived.
             if (OnProgressBar != null)
             {
@@ -431,7 +437,10 @@ namespace SMCServerLoader
         {
             // All replies accumulate here until a caller clears strTelRcv. Every wait and every
             // string test reads this one shared buffer.
-            strTelRcv += e.Data;
+            lock (oTelRcvLock)
+            {
+                strTelRcv += e.Data;
+            }
             //output the data
             if (this.oECUtils == null) {
                 Console.Write(e.Data);
