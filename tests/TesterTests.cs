@@ -1,30 +1,56 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using LorneLor.ECUtilsMain;
 using Xunit;
 
 public class TesterTests
 {
+	// Runs the tester in a fresh folder, ends it after a minute (a dialog waits for a click) and
+	// returns its Loader.log; strConsole gets what it printed.
+	private static string RunTester( out string strConsole )
+	{
+		string strWorkDir = StandIn.NewTempFolder( );
+		ProcessStartInfo oStart = new ProcessStartInfo( "mono",
+			"\"" + Path.Combine( StandIn.strRepoRoot, "002_part/bin/Debug/net48/AppTester.exe" ) + "\"" )
+			{ UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = strWorkDir };
+		Process oTester = Process.Start( oStart );
+		Task<string> oConsole = oTester.StandardOutput.ReadToEndAsync( );
+		if ( !oTester.WaitForExit( 60000 ) )
+		{
+			oTester.Kill( );
+		}
+		oTester.WaitForExit( );
+		strConsole = oConsole.Result;
+		Assert.Equal( 0, oTester.ExitCode );
+		return File.ReadAllText( Path.Combine( strWorkDir, "Loader.log" ) );
+	}
+
 	[Fact]
 	public void J1_TesterFindsTheControllerAndRunsTheSessionTest( )
 	{
+		string strConsole, strLog;
 		using ( StandIn oStandIn = new StandIn( ) )
 		{
-			string strWorkDir = StandIn.NewTempFolder( );
-			ProcessStartInfo oStart = new ProcessStartInfo( "mono",
-				"\"" + Path.Combine( StandIn.strRepoRoot, "002_part/bin/Debug/net48/AppTester.exe" ) + "\"" )
-				{ UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = strWorkDir };
-			Process oTester = Process.Start( oStart );
-			string strConsole = oTester.StandardOutput.ReadToEnd( );
-			Assert.True( oTester.WaitForExit( 60000 ) );
+			strLog = RunTester( out strConsole );
 
-			Assert.Equal( 0, oTester.ExitCode );
 			Assert.Contains( "Server count: 1", strConsole );
-			string strLog = File.ReadAllText( Path.Combine( strWorkDir, "Loader.log" ) );
 			Assert.Contains( "Poll found 1 target(s)", strLog );
 			Assert.Contains( "SessionTest data type 1: <SysInfo>", strLog );
 			Assert.Contains( "SessionTest data type 7: <StatInfo>", strLog );
+		}
+
+		// The controller answers only the second of three interfaces: neither the last one's empty
+		// answer nor the first one's reads may lose it.
+		using ( new Interfaces( ) )
+		using ( new StandIn( "--ip 10.99.0.2 --no-shell" ) )
+		{
+			strLog = RunTester( out strConsole );
+
+			Assert.Contains( "Poll found 1 target(s)", strLog );
+			Assert.Contains( "ECSession.Login(10.99.0.2): OK", strLog );
+			Assert.Contains( "SessionTest data type 1: <SysInfo>", strLog );
 		}
 	}
 

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Collections;
+using System.Xml;
 
 using LorneLor.BroadcastMain;
 using LorneLor.ECUtilsMain;
@@ -33,6 +34,11 @@ public class ECBroadcast
 	/// Holds one client id per entry of lstLocalIPAddresses, added in the same order.
 	/// </summary>
 	private System.Collections.ArrayList ClientIDs = new System.Collections.ArrayList(  );
+
+	/// <summary>
+	/// The client id that reached each controller of the last search, by controller name.
+	/// </summary>
+	private System.Collections.Hashtable ServerClientIDs = new System.Collections.Hashtable( );
 
 	private System.Collections.ArrayList lstLocalIPAddresses = new System.Collections.ArrayList( );
 	private string                       strBroadcastAddress = "224.168.100.2";
@@ -132,8 +138,8 @@ public class ECBroadcast
 				}
 			}
 
-			// The single-client reads below use the first attached id. With no attached client
-			// this indexing throws and the catch only logs it.
+			// The reads below use the first attached id for a controller that the last search did
+			// not list. With no attached client this indexing throws and the catch only logs it.
 			this.piClientId = (int)this.ClientIDs[ 0 ];
     	}
 		catch (Exception ex)
@@ -167,20 +173,41 @@ public class ECBroadcast
 	    // iPollCnt seconds; the default of 6 takes about 6.
 	    for(int i=0; i<iPollCnt; i++)
 	    {
+			// Each client lists the controllers that have answered it, so every round joins the
+			// lists of all clients. A controller listed by several clients counts once, under the
+			// first client that lists it; the reads below go through that client.
+			Hashtable oServerClientIDs = new Hashtable( );
+			strServerList = "";
 	 		for(int j=0; j<this.ClientIDs.Count; j++)
 			{
 
              	if ( -1 != (int)this.ClientIDs[j] )
 				{
-				    // Each call overwrites the count, list and status, so the result reflects only
-				    // the last client polled in the last round.
-				    iStatus = cA.getServerList( (int)this.ClientIDs[j], ref iServerCount, ref strServerList );
+					int    iClientCount = 0;
+					string strClientList = "";
+				    iStatus = cA.getServerList( (int)this.ClientIDs[j], ref iClientCount, ref strClientList );
+					if ( iClientCount > 0 )
+					{
+						XmlDocument oClientList = new XmlDocument( );
+						oClientList.LoadXml( strClientList );
+						foreach ( XmlElement oDevice in oClientList.GetElementsByTagName( "Device" ) )
+						{
+							if ( !oServerClientIDs.Contains( oDevice.GetAttribute( "name" ) ) )
+							{
+								oServerClientIDs[ oDevice.GetAttribute( "name" ) ] = this.ClientIDs[j];
+								strServerList += oDevice.OuterXml;
+							}
+						}
+					}
+					iServerCount = oServerClientIDs.Count;
 					cA.DbgWrite(0, "Server count: " + iServerCount.ToString( "0 " ) );
 				}
 			}
+			this.ServerClientIDs = oServerClientIDs;
 
 		    Thread.Sleep(1000);
 		}
+		strServerList = "<EMD_BROADCAST>" + strServerList + "</EMD_BROADCAST>";
 
   		oECUtils.LogWrite(0,	" - Poll found " + iServerCount.ToString() + " target(s)");
 
@@ -211,8 +238,9 @@ public class ECBroadcast
 	    //  Read System Information data
 		//      - Doesn't require use of EC ID on client connection
         int iDataType = (int)ECBroadcast.BroadcastDataTypes.SystemInfo;
-		// The request goes through piClientId, the first attached client.
-		iSts = cA.getBroadcastData( piClientId, strECName, iDataType,
+		// The request goes through the client that listed the controller in the last search, else
+		// through piClientId, the first attached client.
+		iSts = cA.getBroadcastData( ServerClientIDs.Contains( strECName ) ? (int)ServerClientIDs[ strECName ] : piClientId, strECName, iDataType,
                                 ref strSysInfo );
 
 	    if ( (UInt32)UInt32.MinValue == iSts )
@@ -258,7 +286,7 @@ public class ECBroadcast
 	    //  Read Status Information data
         int iDataType = (int)BroadcastDataTypes.StatusInfo;
 
-		UInt32 iSts = cA.getBroadcastData(  piClientId, strECName, iDataType,
+		UInt32 iSts = cA.getBroadcastData(  ServerClientIDs.Contains( strECName ) ? (int)ServerClientIDs[ strECName ] : piClientId, strECName, iDataType,
                                     ref strStatInfo );
 
 	    if ( (UInt32)UInt32.MinValue == iSts )

@@ -51,6 +51,7 @@ class MainClass
 				{
 					MessageBox.Show( "ERROR: Search did not find any controllers",
 						"AppTester", MessageBoxButtons.OK );
+					oECBroadcast.Detach();
     				return;
     			}
 
@@ -139,6 +140,7 @@ class MainClass
 			if (null != oECBroadcast)
 			{
 				oECBroadcast.DbgWrite( 0, "\nUnexpected SMCBroadcast Client exception: " + ex.Message + "\n");
+				oECBroadcast.Detach();
 			}
 
 			MessageBox.Show( "Unexpected SMCBroadcast server exception:", "LecTester",
