@@ -68,7 +68,7 @@ public class TelnetTests
 						continue;
 					}
 					iLines++;
-					string strReply = ( 1 == iLines ) ? "Password: " : ( 2 == iLines || null == strAfterLogin ) ? strAfterLogin : strLine.Trim( '\0', '\n' ) + "\r\nroot@box:~# ";
+					string strReply = ( 1 == iLines ) ? "Password: " : ( 2 == iLines || null == strAfterLogin ) ? strAfterLogin : strLine + "\r\nroot@box:~# ";
 					strLine = "";
 					if ( null != strReply )
 					{

@@ -171,9 +171,10 @@ public class ECBroadcast
                         oClientList.LoadXml(strClientList);
                         foreach (XmlElement oDevice in oClientList.GetElementsByTagName("Device"))
                         {
-                            if (!oServerClientIDs.Contains(oDevice.GetAttribute("name")))
+                            string strName = oDevice.GetAttribute("name");
+                            if (!oServerClientIDs.Contains(strName))
                             {
-                                oServerClientIDs[oDevice.GetAttribute("name")] = ClientIDs[i2];
+                                oServerClientIDs[strName] = ClientIDs[i2];
                                 strServerList += oDevice.OuterXml;
                             }
                         }
@@ -196,6 +197,14 @@ public class ECBroadcast
         return iRetVal;
     }
 
+    /// <summary>
+    /// The client that listed the controller in the last search, else the first attached client.
+    /// </summary>
+    private int ClientIdOf(string strECName)
+    {
+        return ServerClientIDs.Contains(strECName) ? (int)ServerClientIDs[strECName] : piClientId;
+    }
+
     public uint ReadSysInfo(string strECName, out string strSysInfo)
     {
         uint iRetVal = 0;
@@ -207,7 +216,7 @@ public class ECBroadcast
         iCurrStateCode = 0x80;
         iRetVal = 1;
         int iBroadcastDataType = (int)BroadcastDataTypes.SystemInfo;
-        iRetVal = cA.getBroadcastData(ServerClientIDs.Contains(strECName) ? (int)ServerClientIDs[strECName] : piClientId, strECName, iBroadcastDataType, ref strSysInfo);
+        iRetVal = cA.getBroadcastData(ClientIdOf(strECName), strECName, iBroadcastDataType, ref strSysInfo);
 
         if (iRetVal == 0)
         {
@@ -242,7 +251,7 @@ public class ECBroadcast
 
         strStatInfo = "";
         int iBroadcastDataType = (int)BroadcastDataTypes.StatusInfo;
-        iRetVal = cA.getBroadcastData(ServerClientIDs.Contains(strECName) ? (int)ServerClientIDs[strECName] : piClientId, strECName, iBroadcastDataType, ref strStatInfo);
+        iRetVal = cA.getBroadcastData(ClientIdOf(strECName), strECName, iBroadcastDataType, ref strStatInfo);
 
         if (iRetVal == 0)
         {

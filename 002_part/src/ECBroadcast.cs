@@ -192,9 +192,10 @@ public class ECBroadcast
 						oClientList.LoadXml( strClientList );
 						foreach ( XmlElement oDevice in oClientList.GetElementsByTagName( "Device" ) )
 						{
-							if ( !oServerClientIDs.Contains( oDevice.GetAttribute( "name" ) ) )
+							string strName = oDevice.GetAttribute( "name" );
+							if ( !oServerClientIDs.Contains( strName ) )
 							{
-								oServerClientIDs[ oDevice.GetAttribute( "name" ) ] = this.ClientIDs[j];
+								oServerClientIDs[ strName ] = this.ClientIDs[j];
 								strServerList += oDevice.OuterXml;
 							}
 						}
@@ -221,6 +222,13 @@ public class ECBroadcast
 		}
 	}
 
+	// The client that listed the controller in the last search, else piClientId, the first
+	// attached client.
+	private int ClientIdOf( string strECName )
+	{
+		return ServerClientIDs.Contains( strECName ) ? (int)ServerClientIDs[ strECName ] : piClientId;
+	}
+
 	// Query SMC Server System Info
 	//
 	// Input:
@@ -238,9 +246,7 @@ public class ECBroadcast
 	    //  Read System Information data
 		//      - Doesn't require use of EC ID on client connection
         int iDataType = (int)ECBroadcast.BroadcastDataTypes.SystemInfo;
-		// The request goes through the client that listed the controller in the last search, else
-		// through piClientId, the first attached client.
-		iSts = cA.getBroadcastData( ServerClientIDs.Contains( strECName ) ? (int)ServerClientIDs[ strECName ] : piClientId, strECName, iDataType,
+		iSts = cA.getBroadcastData( ClientIdOf( strECName ), strECName, iDataType,
                                 ref strSysInfo );
 
 	    if ( (UInt32)UInt32.MinValue == iSts )
@@ -286,7 +292,7 @@ public class ECBroadcast
 	    //  Read Status Information data
         int iDataType = (int)BroadcastDataTypes.StatusInfo;
 
-		UInt32 iSts = cA.getBroadcastData(  ServerClientIDs.Contains( strECName ) ? (int)ServerClientIDs[ strECName ] : piClientId, strECName, iDataType,
+		UInt32 iSts = cA.getBroadcastData(  ClientIdOf( strECName ), strECName, iDataType,
                                     ref strStatInfo );
 
 	    if ( (UInt32)UInt32.MinValue == iSts )
