@@ -13,7 +13,7 @@ public class TesterTests
 	{
 		string strWorkDir = StandIn.NewTempFolder( );
 		ProcessStartInfo oStart = new ProcessStartInfo( "mono",
-			"\"" + Path.Combine( StandIn.strRepoRoot, "002_part/bin/Debug/net48/AppTester.exe" ) + "\"" )
+			"\"" + Path.Combine( StandIn.strRepoRoot, "AppTester/bin/Debug/net48/AppTester.exe" ) + "\"" )
 			{ UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = strWorkDir };
 		Process oTester = Process.Start( oStart );
 		Task<string> oConsole = oTester.StandardOutput.ReadToEndAsync( );
