@@ -18,18 +18,18 @@ namespace SMCServerLoader
     {
         public enum eFixDataType
         {
-            ADMIN = (int)10,
-            CONTROL = (int)5,
-            LENS = (int)2,
-            LASER = (int)6,
-            USER = (int)15,
-            CORRECTION = (int)13,
-            PERFORMANCE = (int)16,
-            SERVO = (int)32,
-            SCANPACK = (int)33,
-            POLYGON = (int)12,
-            MOTION = (int)34,
-            SYNCMASTER = (int)11
+            ADMIN = 10,
+            CONTROL = 5,
+            LENS = 2,
+            LASER = 6,
+            USER = 15,
+            CORRECTION = 13,
+            PERFORMANCE = 16,
+            SERVO = 32,
+            SCANPACK = 33,
+            POLYGON = 12,
+            MOTION = 34,
+            SYNCMASTER = 11
         };
 
         private ECUtils oECUtils;
@@ -96,7 +96,7 @@ namespace SMCServerLoader
         /// </summary>
         public void MergeConfigFile(ref string strNewFixedData, string strOldFixedData)
         {
-            string strType = "";
+            string strParentName = "";
 
             // if the old file is not available => no Merge.
             if (strOldFixedData.Length == 0)
@@ -118,30 +118,30 @@ namespace SMCServerLoader
                 switch (xrOldXml.NodeType)
                 {
                     case XmlNodeType.Element:
-                        strType = ((stackParentNode.Count == 0) ?
+                        strParentName = ((stackParentNode.Count == 0) ?
                             ("") :
-                            (string)stackParentNode.Peek());
+                            stackParentNode.Peek());
                         // The key is "parent-name". The first occurrence stores 0, the second
                         // stores 1, and so on. For example, the second <Axis> under <Motion> gives
                         // "Motion-Axis" = 1.
-                        string strType2 = string.Format("{0}-{1}", strType, xrOldXml.Name);
-                        if (hashChildCount.ContainsKey(strType2))
+                        string strChildKey = string.Format("{0}-{1}", strParentName, xrOldXml.Name);
+                        if (hashChildCount.ContainsKey(strChildKey))
                         {
-                            hashChildCount[strType2] = (int)hashChildCount[strType2] + 1;
+                            hashChildCount[strChildKey] = (int)hashChildCount[strChildKey] + 1;
                         }
                         else
                         {
-                            hashChildCount.Add(strType2, 0);
+                            hashChildCount.Add(strChildKey, 0);
                         }
                         stackParentNode.Push(xrOldXml.Name);
-                        int iType = (((hashChildCount.Count == 0) ?
+                        int iChildIndex = (((hashChildCount.Count == 0) ?
                             (0) :
-                            ((int)hashChildCount[strType2])));
-                        string strType3;
-                        string strType4;
-                        strType3 = ((stackParentNode.Count == 0) ?
+                            ((int)hashChildCount[strChildKey])));
+                        string strElementName;
+                        string strTextElement;
+                        strElementName = ((stackParentNode.Count == 0) ?
                             ("") :
-                            ((string)stackParentNode.Peek()));
+                            stackParentNode.Peek());
                         // Self-closing elements produce no EndElement, so they are popped here to
                         // keep the stack balanced.
                         if (xrOldXml.IsEmptyElement)
@@ -155,8 +155,8 @@ namespace SMCServerLoader
                                 xrOldXml.MoveToAttribute(i);
                                 if (xrOldXml.Name.ToLower() != "rev")
                                 {
-                                    oECUtils.WriteToXML(ref strNewFixedData, iType,
-                                              strType, strType3,
+                                    oECUtils.WriteToXML(ref strNewFixedData, iChildIndex,
+                                              strParentName, strElementName,
                                               xrOldXml.Name, xrOldXml.Value);
                                 }
                             }
@@ -168,18 +168,16 @@ namespace SMCServerLoader
                         break;
 
                     case XmlNodeType.Text:
-                        string strNmae = null;
-                        string strType1 = xrOldXml.Value;
-                        // strType still holds the parent of the most recent element, so the key
-                        // built here matches the one counted for that element.
-                        strType4 = (string)stackParentNode.Peek();
-                        string strType5 = string.Format("{0}-{1}", strType, strType4);
-                        int iType1 = (((hashChildCount.Count == 0) ?
+                        // strParentName still holds the parent of the most recent element, so the
+                        // key built here matches the one counted for that element.
+                        strTextElement = stackParentNode.Peek();
+                        string strTextKey = string.Format("{0}-{1}", strParentName, strTextElement);
+                        int iTextIndex = (((hashChildCount.Count == 0) ?
                             (0) :
-                            ((int)hashChildCount[strType5])));
-                        oECUtils.WriteToXML(ref strNewFixedData, iType1,
-                                          strType, strType4,
-                                          strNmae, strType1);
+                            ((int)hashChildCount[strTextKey])));
+                        oECUtils.WriteToXML(ref strNewFixedData, iTextIndex,
+                                          strParentName, strTextElement,
+                                          null, xrOldXml.Value);
 
                         break;
 
@@ -201,7 +199,7 @@ namespace SMCServerLoader
         /// </summary>
         public bool MergeConfigFiles(string localDirectory, string strLocalBackupDir, ref string strStatus)
         {
-            bool iWorst = true;  // No difference.
+            bool bAllMerged = true;  // No difference.
             // Get array of all file names from the local ...Backup...\SMC\Config\ directory in backup folder.
             String[] strLocalBackupFiles = System.IO.Directory.GetFiles(strLocalBackupDir + "\\SMC\\Config\\");
 
@@ -239,23 +237,23 @@ namespace SMCServerLoader
             // Config-Files-Merge into Dir \Backup...\SMC\ConfigMerge\
             for (int i = 0; i < strLocalBackupFiles.Length; i++)
             {
-                bool bHappyBirthDayFlag = false;
+                bool bFoundMatch = false;
                 string strBackup = "";
                 string strLocalFixedData = "";
-                string strType2 = "";
+                string strLocalType = "";
                 string strLocalBackupType = "";
 
                 if (Path.GetExtension(strLocalBackupFiles[i]).ToLower() != ".xml")
                 {
                     continue;
                 }
-                string strfile = strLocalBackupFiles[i];
+                string strBackupFile = strLocalBackupFiles[i];
                 StreamWriter sw;
 
                 // Get the current backup file to have all data inside merged file.
                 try
                 {
-                    StreamReader sr = new StreamReader(strfile);
+                    StreamReader sr = new StreamReader(strBackupFile);
                     strBackup = sr.ReadToEnd();
                     sr.Close();
                     oECUtils.ReadFromXML(strBackup, 0, "Data", "type", out strLocalBackupType);
@@ -264,33 +262,33 @@ namespace SMCServerLoader
                 {
                     strStatus = "ERROR: Reading config file: " + Path.GetFileName(strLocalBackupFiles[i]) + "\n" + e.Message;
                     oECUtils.LogWrite(0, strStatus);
-                    iWorst = false;
+                    bAllMerged = false;
                     continue;
                 }
 
                 // Find the corresponding file in the local directory
                 for (int j = 0; j < strLocalFiles.Length; j++)
                 {
-                    string strLocalFP = strLocalFiles[j];
+                    string strLocalFile = strLocalFiles[j];
 
                     // A local file is used only when both the file name (without extension) and
                     // the Data type attribute match the backup.
-                    if (Path.GetFileNameWithoutExtension(strfile) == Path.GetFileNameWithoutExtension(strLocalFiles[j]))
+                    if (Path.GetFileNameWithoutExtension(strBackupFile) == Path.GetFileNameWithoutExtension(strLocalFiles[j]))
                     {
                         // Get the current file to have the latest flags and firing speeds
                         try
                         {
-                            StreamReader srLocalFixedData = new StreamReader(strLocalFP);
+                            StreamReader srLocalFixedData = new StreamReader(strLocalFile);
                             strLocalFixedData = srLocalFixedData.ReadToEnd();
                             srLocalFixedData.Close();
-                            oECUtils.ReadFromXML(strLocalFixedData, 0, "Data", "type", out strType2);
+                            oECUtils.ReadFromXML(strLocalFixedData, 0, "Data", "type", out strLocalType);
 
-                            if (strType2 != "ServoConfigData")
+                            if (strLocalType != "ServoConfigData")
                             {
                                 // Found the file with the same type -> OK to use it.
-                                if (strType2 == strLocalBackupType)
+                                if (strLocalType == strLocalBackupType)
                                 { 
-                                    bHappyBirthDayFlag = true;
+                                    bFoundMatch = true;
                                     break;
                                 }
                                 // not same type, continue in search
@@ -307,33 +305,33 @@ namespace SMCServerLoader
                             strStatus = "ERROR: Reading config file: " + Path.GetFileName(strLocalFiles[j]) + "\n" + e.Message;
                             oECUtils.LogWrite(0, strStatus);
                             strLocalFixedData = "";
-                            iWorst = false;
+                            bAllMerged = false;
                         }
                     }
                 }
 
                 // Did not found the file with same name and same TYPE -> use the template.
-                if (!bHappyBirthDayFlag)
+                if (!bFoundMatch)
                 {
                     // Fallback: this scans every template, and the first one whose type matches
                     // the backup's type is used.
                     for (int j = 0; j < FIXEDDATACOUNT; j++)
                     {
-                        string strLocalFP1 = TemplateStorageName(j);
+                        string strTemplateName = TemplateStorageName(j);
                         // Get the current file to have the latest flags and firing speeds
                         try
                         {
-                            StreamReader srLocalFixedData = new StreamReader(localDirectory + "\\SMC\\Config\\" + strLocalFP1);
+                            StreamReader srLocalFixedData = new StreamReader(localDirectory + "\\SMC\\Config\\" + strTemplateName);
                             strLocalFixedData = srLocalFixedData.ReadToEnd();
                             srLocalFixedData.Close();
-                            oECUtils.ReadFromXML(strLocalFixedData, 0, "Data", "type", out strType2);
+                            oECUtils.ReadFromXML(strLocalFixedData, 0, "Data", "type", out strLocalType);
 
-                            if (strType2 != "ServoConfigData")
+                            if (strLocalType != "ServoConfigData")
                             {
                                 // Found the file with the same type -> OK to use it.
-                                if (strType2 == strLocalBackupType)
+                                if (strLocalType == strLocalBackupType)
                                 {
-                                    bHappyBirthDayFlag = true;
+                                    bFoundMatch = true;
                                     break;
                                 }
                                 // not same type, continue in search
@@ -341,7 +339,7 @@ namespace SMCServerLoader
                         }
                         catch (Exception e)
                         {
-                            strStatus = "WARNING: Error reading template config file: " + strLocalFP1 + "  Continuing...\n" + e.Message;
+                            strStatus = "WARNING: Error reading template config file: " + strTemplateName + "  Continuing...\n" + e.Message;
                             oECUtils.LogWrite(0, strStatus);
                             strLocalFixedData = "";
                         }
@@ -352,7 +350,7 @@ namespace SMCServerLoader
                 if ((strLocalFixedData.Length != 0) || (strBackup.Length != 0))  // if one of them has some data
                 {
                     // Merge the backup file into the active file.
-                    if (bHappyBirthDayFlag)  // only if the types are the same.
+                    if (bFoundMatch)  // only if the types are the same.
                     {
                         if (strLocalFixedData.Length == 0)
                         {
@@ -371,7 +369,7 @@ namespace SMCServerLoader
                             strStatus = "ERROR: Merging config file: " + Path.GetFileName(strLocalBackupFiles[i]) + "\n" + e.Message;
                             oECUtils.LogWrite(0, strStatus);
                             strLocalFixedData = "";
-                            iWorst = false;
+                            bAllMerged = false;
                             // A merge failure skips only this backup file; the rest are still merged.
                             continue;
                         }
@@ -387,11 +385,11 @@ namespace SMCServerLoader
                     }
                 }
             }
-            if (!iWorst)
+            if (!bAllMerged)
             {
                 strStatus = strStatus + "\nWARNING: Some of the Config files are missing and could not be Merged. \nSee Loader.log for more details.";
             }
-            return (iWorst);
+            return (bAllMerged);
         }
     }
 }
