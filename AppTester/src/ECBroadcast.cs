@@ -124,7 +124,7 @@ public class ECBroadcast
 
 					// An attach counts as failed if the status is non-zero or no id came back;
 					// only successes are added to both lists.
-					if ( (System.UInt32)UInt32.MinValue != iStatus || -1 == piClientId )
+					if ( UInt32.MinValue != iStatus || -1 == piClientId )
 					{
 			     		oECUtils.LogWrite(0, "\r\n cB.clientAttachBroadcast(" + strIP + ") FAILED.");
 					}
@@ -214,7 +214,7 @@ public class ECBroadcast
 
 		if ( 0 == iServerCount )  // If SMC not found return 1
 		{
- 			return (UInt32)1;
+ 			return 1;
 		}
 		else
 		{
@@ -241,7 +241,7 @@ public class ECBroadcast
 		// The state code is set to 0x80 before the request and replaced only when the read
 		// succeeds.
 		this.iCurrStateCode     = 0x80;
-		iSts = (UInt32)1;
+		iSts = 1;
 
 	    //  Read System Information data
 		//      - Doesn't require use of EC ID on client connection
@@ -249,7 +249,7 @@ public class ECBroadcast
 		iSts = cA.getBroadcastData( ClientIdOf( strECName ), strECName, iDataType,
                                 ref strSysInfo );
 
-	    if ( (UInt32)UInt32.MinValue == iSts )
+	    if ( UInt32.MinValue == iSts )
 	    {
 	   		oECUtils.LogWrite(0, "\r\n SUCCESS cA.getBroadcastData('" + strECName + "', 0x" + iDataType.ToString("x8") + ")\r\n");
 			oECUtils.LogWrite(3, strSysInfo);
@@ -295,7 +295,7 @@ public class ECBroadcast
 		UInt32 iSts = cA.getBroadcastData(  ClientIdOf( strECName ), strECName, iDataType,
                                     ref strStatInfo );
 
-	    if ( (UInt32)UInt32.MinValue == iSts )
+	    if ( UInt32.MinValue == iSts )
 	    {
 	   		oECUtils.LogWrite(0, "\r\n SUCCESS cA.getBroadcastData('" + strECName + "', " + iDataType.ToString("x8") + ")\r\n");
 	   		oECUtils.LogWrite(3, strStatInfo );

@@ -266,7 +266,7 @@ public class ECBroadcast
     }
 
     //----------------------------------------------------
-    // 12. ClearBroadcastList
+    // ClearBroadcastList
     //----------------------------------------------------
     public void ClearBroadcastList()
     {
@@ -304,7 +304,7 @@ public class ECBroadcast
     }
 
     //-----------------------------------------------------
-    //18. DbgWrite
+    // DbgWrite
     //        Arguments:
     //              level <int>		: Debug level
     //              str <system.string> : string to print .
@@ -315,7 +315,7 @@ public class ECBroadcast
     }
 
     //------------------------------------------------------
-    //19 .  DbgEnable
+    // DbgEnable
     //        Arguments:
     //               flag <bool> : flag
     //               level <int> : debug level.
