@@ -30,7 +30,7 @@ namespace SMCServerLoader
         private string ConfigBackup2FilesPath = "/var/volatile/tmp/SMC_ConfigBackup_new";
 
         private string JobRemoteInternalPath;
-		private string jobRemoteInternalPath;
+		private string JobLowerCaseRemoteInternalPath;
 		private string JobRemoteExternalPath;
 		private string FontPath;
 		private string LogPath;
@@ -39,7 +39,7 @@ namespace SMCServerLoader
 		private string QSPIPath;
 
 		private readonly string JobDefaultInternalPath = "/SMC/Jobs";
-		private readonly string jobDefaultInternalPath = "/SMC/jobs";
+		private readonly string JobLowerCaseDefaultInternalPath = "/SMC/jobs";
 		private readonly string JobDefaultExternalPath = "/SMC/Jobs";
 		private readonly string FontDefaultPath     = "/SMC/Fonts";
 
@@ -60,9 +60,9 @@ namespace SMCServerLoader
 			set{ strPassword = value; }
 		}
 
-		public LoaderFTP(Form1 f,  LorneLor.ECUtilsMain.ECUtils poECUtils)
+		public LoaderFTP(Form1 poForm1,  LorneLor.ECUtilsMain.ECUtils poECUtils)
 		{
-			oForm1 = f;
+			oForm1 = poForm1;
 			oECUtils = poECUtils;
 
 			FirmwarePath = FirmwarePath_Old;
@@ -83,7 +83,7 @@ namespace SMCServerLoader
 
 			FontPath = "/mnt" + FontDefaultPath;
 			JobRemoteInternalPath = "/mnt" + JobDefaultInternalPath;
-			jobRemoteInternalPath = "/mnt" + jobDefaultInternalPath;
+			JobLowerCaseRemoteInternalPath = "/mnt" + JobLowerCaseDefaultInternalPath;
 			JobRemoteExternalPath = "/opt" + JobDefaultExternalPath;
 		}
 
@@ -122,7 +122,7 @@ namespace SMCServerLoader
 				case 1:
 					return JobRemoteInternalPath.Replace("\\", "/");
 				case 2:
-					return jobRemoteInternalPath.Replace("\\", "/");
+					return JobLowerCaseRemoteInternalPath.Replace("\\", "/");
 				case 3:
 					return JobRemoteExternalPath.Replace("\\", "/");
 				case 9:
@@ -237,10 +237,9 @@ namespace SMCServerLoader
 						oFTP.upload(strRemote + "/" + pstrRemote, pstrLocal);
 					}
 				}
-				catch(Exception ex)
+				catch(Exception)
 				{
 					// Only the fixed message is logged; the exception text is dropped.
-					string s = ex.Message;
 					if(pbDownload)
 					{
 							oECUtils.LogWrite(0, "ERROR: FTP failed to move: " + strRemote + " to: " + pstrLocal);
@@ -270,7 +269,7 @@ namespace SMCServerLoader
         public uint MoveDir(string pstrLocalPath, int targetLocation, bool pbDownload, bool pbOverwrite)
 		{
 			LorneLor.FTP.FtpConnection oFTP;
-			bool bDownload = true;
+			bool bAllMoved = true;
 
 			try
 			{
@@ -331,17 +330,16 @@ namespace SMCServerLoader
 										oFTP.download(strRemote + "/" + oFileItem.FileTitle, pstrLocalPath + "\\" + LocalFileName(oFileItem.FileTitle));
 										oECUtils.LogWrite(0, "SUCCESS Downloading file: " + strRemote + "/" + oFileItem.FileTitle);
 									}
-									catch(Exception ex)
+									catch(Exception)
 									{
-									    string s = ex.Message;
 										// log the failures
-										bDownload = false;
+										bAllMoved = false;
 										oECUtils.LogWrite(0, "\nERROR Downloading file: " + strRemote + "/" + oFileItem.FileTitle);
 
 										if(oFileItem.FileTitle.EndsWith(".lic"))
 										{
 											// on NG, we cannot download the license file. Return success.
-											bDownload = true;
+											bAllMoved = true;
 										}
 									}
 									oForm1.progressBar1.PerformStep();
@@ -354,10 +352,9 @@ namespace SMCServerLoader
 										oFTP.upload(strRemote + "/" + oFileItem.FileTitle, pstrLocalPath + "\\" + LocalFileName(oFileItem.FileTitle));
 										oECUtils.LogWrite(0, "SUCCESS UpLoading file: " + strRemote + "/" + oFileItem.FileTitle);
 									}
-									catch(Exception ex)
+									catch(Exception)
 									{
-									    string s = ex.Message;
-										bDownload = false;
+										bAllMoved = false;
                                         
 										oECUtils.LogWrite(0, "ERROR UpLoading file: " + strRemote + "/" + oFileItem.FileTitle);
 									}
@@ -393,10 +390,10 @@ namespace SMCServerLoader
 				return 2;
 			}
 			oFTP = null;
-			// bDownload is cleared by a failed upload as well as a failed download, so 13 means at
+			// bAllMoved is cleared by a failed upload as well as a failed download, so 13 means at
 			// least one file failed in either direction while the loop still went on with the
 			// rest.
-			if(bDownload)
+			if(bAllMoved)
                 return 0;
 			else
                 return 13;
