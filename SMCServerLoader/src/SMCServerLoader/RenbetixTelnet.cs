@@ -830,7 +830,7 @@ namespace SMCServerLoader
         public bool TelnetCheckSymbolicLink(string strTargetIPAddress, int iPort, string sourceDir)
         {
             bool bStatus = false;
-            string recvPid;
+            string rspStr;
             string prompt = "/ #";
 
             t = new TelnetWrapper();
@@ -854,7 +854,7 @@ namespace SMCServerLoader
                     // Matching on a line break followed by the directory only hits a path that
                     // find printed on its own line. The echoed command line has "find " before the
                     // path, so it does not match. Only one second is allowed.
-                    bStatus = WaitforEcho(("\r\n" + sourceDir), out recvPid, 1);
+                    bStatus = WaitforEcho(("\r\n" + sourceDir), out rspStr, 1);
 
                     t.Send("exit" + t.CR);
                     System.Threading.Thread.Sleep(10);
@@ -891,7 +891,7 @@ namespace SMCServerLoader
         public bool TelnetRemoveSymbolicLink(string strTargetIPAddress, int iPort, string sourceDir)
         {
             bool bStatus = true;
-            string recvPid;
+            string rspStr;
             string prompt = "/ #";
 
             t = new TelnetWrapper();
@@ -915,7 +915,7 @@ namespace SMCServerLoader
                     t.Send("unlink " + sourceDir + t.CR);
                     // The result depends only on the prompt coming back within a second. What
                     // unlink printed is not examined.
-                    bStatus = WaitforEcho((expectedResult), out recvPid, 1);
+                    bStatus = WaitforEcho((expectedResult), out rspStr, 1);
 
                     t.Send("exit" + t.CR);
                     System.Threading.Thread.Sleep(10);
