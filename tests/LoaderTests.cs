@@ -31,7 +31,7 @@ public class LoaderTests
 	}
 
 	[Fact]
-	public void J2_SearchFindsBothControllers( )
+	public void SearchFindsBothControllers( )
 	{
 		using ( new StandIn( ) )
 		using ( new StandIn( "--name SMC-2 --ec-port 8002 --no-shell" ) )
@@ -63,7 +63,7 @@ public class LoaderTests
 	}
 
 	[Fact]
-	public void J3_FileGoesBothWaysAndFolderIsCreated( )
+	public void FileGoesBothWaysAndFolderIsCreated( )
 	{
 		using ( StandIn oStandIn = new StandIn( ) )
 		using ( Form1 oForm = NewForm( ) )
@@ -95,7 +95,7 @@ public class LoaderTests
 	}
 
 	[Fact]
-	public void J4_FolderIsFetchedAndNotSentBackWithoutOverwrite( )
+	public void FolderIsFetchedAndNotSentBackWithoutOverwrite( )
 	{
 		using ( StandIn oStandIn = new StandIn( ) )
 		using ( Form1 oForm = NewForm( ) )
@@ -147,7 +147,7 @@ public class LoaderTests
 	}
 
 	[Fact]
-	public void J5_MergeConfigKeepsCurrentValuesUnderTheBackupsOnes( )
+	public void MergeConfigKeepsCurrentValuesUnderTheBackupsOnes( )
 	{
 		string strCurrent = StandIn.NewTempFolder( ), strBackup = StandIn.NewTempFolder( );
 		string strCurrentConfig = Path.Combine( strCurrent, "SMC/Config" ), strBackupConfig = Path.Combine( strBackup, "SMC/Config" );

@@ -18,7 +18,7 @@ public class TelnetTests
 	}
 
 	[Fact]
-	public void J6_J7_StopServerThenRebootStartsBothAgain( )
+	public void StopServerThenRebootStartsBothAgain( )
 	{
 		using ( StandIn oStandIn = new StandIn( ) )
 		using ( Form1 oForm = NewRootForm( ) )
@@ -81,7 +81,7 @@ public class TelnetTests
 	}
 
 	[Fact]
-	public void J8_J9_RemountMakesMediaWritableAndPlatformIsPetaLinux2018( )
+	public void RemountMakesMediaWritableAndPlatformIsPetaLinux2018( )
 	{
 		using ( StandIn oStandIn = new StandIn( ) )
 		using ( Form1 oForm = NewRootForm( ) )
@@ -93,7 +93,7 @@ public class TelnetTests
 	}
 
 	[Fact]
-	public void J10_SentFileIsRemovedAndFilesAreCopied( )
+	public void SentFileIsRemovedAndFilesAreCopied( )
 	{
 		using ( StandIn oStandIn = new StandIn( ) )
 		using ( Form1 oForm = NewRootForm( ) )
@@ -122,7 +122,7 @@ public class TelnetTests
 	}
 
 	[Fact]
-	public void J11_LicenceLinkIsCreatedCheckedAndRemoved( )
+	public void LicenceLinkIsCreatedCheckedAndRemoved( )
 	{
 		using ( StandIn oStandIn = new StandIn( ) )
 		using ( Form1 oForm = NewRootForm( ) )
@@ -143,7 +143,7 @@ public class TelnetTests
 	}
 
 	[Fact]
-	public void J12_QSPIIsMountedAndEraseEmptiesIt( )
+	public void QSPIIsMountedAndEraseEmptiesIt( )
 	{
 		using ( StandIn oStandIn = new StandIn( ) )
 		using ( Form1 oForm = NewRootForm( ) )

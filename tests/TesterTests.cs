@@ -28,7 +28,7 @@ public class TesterTests
 	}
 
 	[Fact]
-	public void J1_TesterFindsTheControllerAndRunsTheSessionTest( )
+	public void TesterFindsTheControllerAndRunsTheSessionTest( )
 	{
 		string strConsole, strLog;
 		using ( StandIn oStandIn = new StandIn( ) )
