@@ -103,10 +103,10 @@ public class ECBroadcast
         {
             iRetVal = 0;
             oECUtils.GetLocalIPAddresses(out sIpAddrs);
-            string[] strLocalIPAddress = sIpAddrs.Split(new[] { ',' });
-            oECUtils.LogWrite(0, "\n Number of local IP addresses found: " + strLocalIPAddress.Length + "\n");
+            string[] astrLocalIPAddresses = sIpAddrs.Split(new[] { ',' });
+            oECUtils.LogWrite(0, "\n Number of local IP addresses found: " + astrLocalIPAddresses.Length + "\n");
 
-            foreach (string ipAddr in strLocalIPAddress)
+            foreach (string ipAddr in astrLocalIPAddresses)
             {
                 // If an attach fails, the address is not recorded, so a later call will retry it.
                 if (!lstLocalIPAddresses.Contains(ipAddr) && (ipAddr.CompareTo("0.0.0.0") != 0))
